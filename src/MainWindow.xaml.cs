@@ -38,9 +38,9 @@ namespace WpfApp2 {
         List<PlaneStats> FlightLog = new List<PlaneStats>();
         TimeSpan FlightTime = TimeSpan.Zero;
 
-        Dictionary<TimeOfDay, MapColorPallate> MapColorPalletes = new Dictionary<TimeOfDay, MapColorPallate>() {
+        Dictionary<TimeOfDay, MapColorPalette> MapColorPalettes = new Dictionary<TimeOfDay, MapColorPalette>() {
             {
-                TimeOfDay.Morning, new MapColorPallate() {
+                TimeOfDay.Morning, new MapColorPalette() {
                     Sky = new SolidColorBrush(Color.FromRgb(166, 208, 221)),
                     MapFog = Colors.LightBlue,
                     MapFilter = new SolidColorBrush(Color.FromArgb(50, 141, 184, 203)),
@@ -49,7 +49,7 @@ namespace WpfApp2 {
                 }
             },
             {
-                TimeOfDay.Day, new MapColorPallate() {
+                TimeOfDay.Day, new MapColorPalette() {
                     Sky = new SolidColorBrush(Color.FromRgb(73, 158, 218)),
                     MapFog = Color.FromRgb(76, 164, 227),
                     MapFilter = new SolidColorBrush(Color.FromArgb(50, 6, 157, 129)),
@@ -57,7 +57,7 @@ namespace WpfApp2 {
                 }
             },
             {
-                TimeOfDay.Evening, new MapColorPallate(){
+                TimeOfDay.Evening, new MapColorPalette(){
                     Sky = new SolidColorBrush(Color.FromRgb(205, 166, 124)),
                     MapFog = Color.FromRgb(239, 210, 165),
                     CabinFilter = new SolidColorBrush(Color.FromArgb(30, 111, 91, 3)),
@@ -66,7 +66,7 @@ namespace WpfApp2 {
                 }
             }, 
             {
-                TimeOfDay.Night, new MapColorPallate(){
+                TimeOfDay.Night, new MapColorPalette(){
                     Sky = new SolidColorBrush(Color.FromRgb(5, 10, 22)),
                     MapFog = Color.FromRgb(30, 36, 51),
                     CabinFilter = new SolidColorBrush(Color.FromArgb(200, 1, 1, 2)),
@@ -282,8 +282,8 @@ namespace WpfApp2 {
                     cabinGradient.Opacity = 0.25;
 
                 double scale = 1 + -camera.LookDirection.Z / 100;
-                cabingScale.ScaleX = cabingScale.ScaleY = scale > 1.11 ? 1.11 : scale;//Смещение позиции кабины
-                cabingPosition.X = -camera.UpDirection.X * 200;
+                cabinScale.ScaleX = cabinScale.ScaleY = scale > 1.11 ? 1.11 : scale;//Смещение позиции кабины
+                cabinPosition.X = -camera.UpDirection.X * 200;
 
                 if (!OnPause) {
                     // Shake alternates frame by frame: one frame shifts the cabin by a random
@@ -295,11 +295,11 @@ namespace WpfApp2 {
                         // ArgumentOutOfRangeException.
                         int range = (int)(-decline * 18000);
                         shakeShift = shakeRandom.Next(-range, range) / 10.0 * screenMessageScale.ScaleX;
-                        cabingPosition.X += shakeShift;
-                        cabingPosition.Y += shakeShift;
+                        cabinPosition.X += shakeShift;
+                        cabinPosition.Y += shakeShift;
                     } else {
-                        cabingPosition.X -= shakeShift;
-                        cabingPosition.Y -= shakeShift;
+                        cabinPosition.X -= shakeShift;
+                        cabinPosition.Y -= shakeShift;
                         shakeShift = 0;
                     }
                 }
@@ -329,14 +329,14 @@ namespace WpfApp2 {
                     // wings almost level. Skip with a negative count returns the whole log, so a
                     // flight shorter than five seconds is judged on all of its samples.
                     if (FlightLog.Skip(FlightLog.Count - 5).All(a => a.Speed <= 0.00022 && Math.Abs(a.Slope) <= 0.05) && !fullStall && camera.LookDirection.Z >= -2.5 && Math.Abs(camera.UpDirection.X) <= 0.015) {
-                        ShowEndOfFlyightScreen(true); //Мягкое крушение без повреждений
+                        ShowEndOfFlightScreen(true); //Мягкое крушение без повреждений
                     }
                     else {
                         gliderCrashPlayer.Position = TimeSpan.Zero;
                         gliderCrashPlayer.Play();
                         // The crash sound and flash run before the summary screen is shown.
                         await ShowCrashAnimation();
-                        ShowEndOfFlyightScreen();
+                        ShowEndOfFlightScreen();
                     }
                     // Returning here ends the flight loop. Nothing else stops MovePlane.
                     return;
@@ -375,13 +375,13 @@ namespace WpfApp2 {
         /// </summary>
         double ProgramHeightToFt(double height) => height * 24266;
 
-        void RenderMap(string mapTexture, MapColorPallate pallate) {
-            grid.Background = pallate.Sky; //sky background
+        void RenderMap(string mapTexture, MapColorPalette palette) {
+            grid.Background = palette.Sky; //sky background
                 
-            cabinFilterRect.Fill = pallate.CabinFilter;
+            cabinFilterRect.Fill = palette.CabinFilter;
 
-            (sun.Fill as RadialGradientBrush).GradientStops[0].Color = pallate.SunColor;
-            if (pallate.DarkClouds) {
+            (sun.Fill as RadialGradientBrush).GradientStops[0].Color = palette.SunColor;
+            if (palette.DarkClouds) {
                 cloud.GradientStops[0].Color = Color.FromRgb(12, 13, 27);
                 cloud.GradientStops[1].Color = Color.FromArgb(0, 12, 13, 27);
             } else {
@@ -390,8 +390,8 @@ namespace WpfApp2 {
             }
             // An unset Lightning colour (all channels zero) falls back to white light, so a
             // palette cannot set pure black lighting.
-            if (pallate.Lightning.R != 0 || pallate.Lightning.G != 0 || pallate.Lightning.B != 0)
-                light.Color = pallate.Lightning;
+            if (palette.Lightning.R != 0 || palette.Lightning.G != 0 || palette.Lightning.B != 0)
+                light.Color = palette.Lightning;
             else
                 light.Color = Colors.White;
 
@@ -405,8 +405,8 @@ namespace WpfApp2 {
             drawingContext.DrawImage(bitmap, rect);
             // The tint and then the radial fog are baked into the map bitmap over the image, in
             // that order, so the fog covers the tint at the edges.
-            drawingContext.DrawRectangle(pallate.MapFilter, null, rect);
-            var fogBrush = new RadialGradientBrush(Colors.Transparent, pallate.MapFog);
+            drawingContext.DrawRectangle(palette.MapFilter, null, rect);
+            var fogBrush = new RadialGradientBrush(Colors.Transparent, palette.MapFog);
             drawingContext.DrawRectangle(fogBrush, null, rect);
             drawingContext.Close();
             RenderTargetBitmap resizedImage = new RenderTargetBitmap((int)rect.Width, (int)rect.Height, 96, 96, PixelFormats.Pbgra32);
@@ -456,7 +456,7 @@ namespace WpfApp2 {
             camera.UpDirection = new Vector3D(0, camera.UpDirection.Y, camera.UpDirection.Z);
         }
 
-        async void RotatePlaneYAxix(bool up) {
+        async void RotatePlaneYAxis(bool up) {
             // Pitch changes are ignored while banked more than 0.03.
             if (Math.Abs(camera.UpDirection.X) <= 0.03)
                 for (double i = 0; i < 0.05; i += 0.0025) {
@@ -507,7 +507,7 @@ namespace WpfApp2 {
             public double Height { get; set; }
         }
 
-        class MapColorPallate {
+        class MapColorPalette {
             public Brush Sky { get; set; }
             public Color MapFog { get; set; }
             public Brush MapFilter { get; set; }
@@ -528,7 +528,7 @@ namespace WpfApp2 {
             }
         }
 
-        async void ShowEndOfFlyightScreen(bool success=false) {
+        async void ShowEndOfFlightScreen(bool success=false) {
             glidingPlayer.Stop();
 
             EndOfFlightScreen.Background = success ? Brushes.White : Brushes.Black;
@@ -537,7 +537,7 @@ namespace WpfApp2 {
             EndOfFlightScreenTip.Foreground = success ? Brushes.Gray : Brushes.Silver;
             EndOfFlightScreenText.Content = success ? "Планер успешно приземлился": "Планер был разрушен";
 
-            foreach (var child in EndOfFlighScreenTable.Children) {
+            foreach (var child in EndOfFlightScreenTable.Children) {
                 if (child is Label)
                     (child as Label).Foreground = success ? Brushes.Black : Brushes.White;
                 else if (child is Border)
@@ -551,7 +551,7 @@ namespace WpfApp2 {
             cell3.Content = $"{Math.Round(ProgramHeightToFt(FlightLog.Max(m => m.Height)), 2)} ft";
            
             EndOfFlightScreenTip.Visibility = EndOfFlightScreen.Visibility = Visibility.Visible;
-            EndOfFlighScreenTable.Opacity = EndOfFlightScreenTip.Opacity = EndOfFlightScreen.Opacity = 0;
+            EndOfFlightScreenTable.Opacity = EndOfFlightScreenTip.Opacity = EndOfFlightScreen.Opacity = 0;
             EndOfFlightScreenGrid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
             // The overlay fades in over the scene before the flight grid is hidden, so the switch
             // is not visible.
@@ -565,8 +565,8 @@ namespace WpfApp2 {
             double step = 0.08;
             // The table fades in while the top row shrinks, which slides the content upward. The
             // step falls by 0.01 every third frame down to a floor of about 0.01.
-            for (int i = 0; EndOfFlighScreenTable.Opacity < 1; i++) {
-                EndOfFlighScreenTable.Opacity += step;
+            for (int i = 0; EndOfFlightScreenTable.Opacity < 1; i++) {
+                EndOfFlightScreenTable.Opacity += step;
                 EndOfFlightScreenGrid.RowDefinitions[0].Height = new GridLength(EndOfFlightScreenGrid.RowDefinitions[0].Height.Value - (step / 2), GridUnitType.Star);
                 if (i % 3 == 0 && step > 0.01)
                     step -= 0.01;
@@ -607,7 +607,7 @@ namespace WpfApp2 {
             string map = ((ComboBoxItem)this.map.SelectedItem).Tag.ToString();
             string flightTime = ((ComboBoxItem)this.flightTime.SelectedItem).Tag.ToString();
             // The time-of-day Tag must match a TimeOfDay member name, or Enum.Parse throws.
-            RenderMap("Maps\\" + map + ".png", MapColorPalletes[(TimeOfDay)Enum.Parse(typeof(TimeOfDay), flightTime)]);
+            RenderMap("Maps\\" + map + ".png", MapColorPalettes[(TimeOfDay)Enum.Parse(typeof(TimeOfDay), flightTime)]);
             MovePlane();
             // MovePlane is started without awaiting, so the opening blur fades out alongside the
             // flight loop.
@@ -648,8 +648,8 @@ namespace WpfApp2 {
                     Pause();
                 }
                 else if (!OnPause) {
-                    if (e.Key == Key.Up || e.Key == Key.W) RotatePlaneYAxix(true);
-                    else if (e.Key == Key.Down || e.Key == Key.S) RotatePlaneYAxix(false);
+                    if (e.Key == Key.Up || e.Key == Key.W) RotatePlaneYAxis(true);
+                    else if (e.Key == Key.Down || e.Key == Key.S) RotatePlaneYAxis(false);
                     else if (e.Key == Key.Left || e.Key == Key.A) RotatePlaneXAxis(true);
                     else if (e.Key == Key.Right || e.Key == Key.D) RotatePlaneXAxis(false);
                 }
