@@ -34,7 +34,7 @@ namespace WpfApp2 {
         int cloudDelay = 250;
         int cloudTime = 0;
 
-        DateTime SpeedLogLastWrite = DateTime.MinValue;
+        DateTime FlightLogLastWrite = DateTime.MinValue;
         List<PlaneStats> FlightLog = new List<PlaneStats>();
         TimeSpan FlightTime = TimeSpan.Zero;
 
@@ -62,7 +62,7 @@ namespace WpfApp2 {
                     MapFog = Color.FromRgb(239, 210, 165),
                     CabinFilter = new SolidColorBrush(Color.FromArgb(30, 111, 91, 3)),
                     SunColor = Color.FromArgb(255, 253, 234, 171),
-                    Lightning = Color.FromRgb(227, 210, 199)
+                    Lighting = Color.FromRgb(227, 210, 199)
                 }
             }, 
             {
@@ -70,7 +70,7 @@ namespace WpfApp2 {
                     Sky = new SolidColorBrush(Color.FromRgb(5, 10, 22)),
                     MapFog = Color.FromRgb(30, 36, 51),
                     CabinFilter = new SolidColorBrush(Color.FromArgb(200, 1, 1, 2)),
-                    Lightning = Color.FromRgb(46, 72, 116),
+                    Lighting = Color.FromRgb(46, 72, 116),
                     DarkClouds = true
                 }
             },
@@ -170,9 +170,9 @@ namespace WpfApp2 {
                 if (!OnPause) {
                     flightStats.Content = (km > 400 ? "400+" : (Math.Round(km)).ToString()) + " км/ч" + $"{Environment.NewLine}{Math.Round(ft)} ft" + $"{Environment.NewLine}{FlightTime}";
                     //Запись лога полёта
-                    if (DateTime.Now - SpeedLogLastWrite >= TimeSpan.FromSeconds(1)) {
+                    if (DateTime.Now - FlightLogLastWrite >= TimeSpan.FromSeconds(1)) {
                         FlightLog.Add(new PlaneStats() { Decline = decline, Speed = speed, Slope = camera.UpDirection.X, Height = camera.Position.Z});
-                        SpeedLogLastWrite = DateTime.Now;
+                        FlightLogLastWrite = DateTime.Now;
 
                         ChartList.Add(FlightLog.Count, ft);
                         chart.Plot.AxisAutoX();
@@ -388,10 +388,10 @@ namespace WpfApp2 {
                 cloud.GradientStops[0].Color = Colors.White;
                 cloud.GradientStops[1].Color = Colors.Transparent;
             }
-            // An unset Lightning colour (all channels zero) falls back to white light, so a
+            // An unset Lighting colour (all channels zero) falls back to white light, so a
             // palette cannot set pure black lighting.
-            if (palette.Lightning.R != 0 || palette.Lightning.G != 0 || palette.Lightning.B != 0)
-                light.Color = palette.Lightning;
+            if (palette.Lighting.R != 0 || palette.Lighting.G != 0 || palette.Lighting.B != 0)
+                light.Color = palette.Lighting;
             else
                 light.Color = Colors.White;
 
@@ -514,7 +514,7 @@ namespace WpfApp2 {
             public Brush CabinFilter { get; set; }
             public Color SunColor { get; set; }
             public bool DarkClouds { get; set; }
-            public Color Lightning { get; set; }
+            public Color Lighting { get; set; }
         }
 
         async Task ShowCrashAnimation() {
